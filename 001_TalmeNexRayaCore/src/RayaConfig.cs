@@ -9,7 +9,7 @@ namespace TalmeNex.Raya.Core
     /// </summary>
     public static class RayaConfig
     {
-        public const string BaseUrl = "https://www.panel-host.example";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("RAYA_BASE_URL") ?? "https://www.panel-host.example";
         public const string RemotePanelPath = "/api/plugin/ui";
 
         // Zaufane originy: apex + www.

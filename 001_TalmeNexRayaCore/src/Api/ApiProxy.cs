@@ -26,7 +26,7 @@ namespace TalmeNex.Raya.Core.Api
     // (numbers/bools/arrays/objects).
     public static class ApiProxy
     {
-        private const string BaseUrl = "https://www.panel-service.example";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("RAYA_API_URL") ?? "https://www.panel-service.example";
         private static readonly Uri BaseUri = new Uri(BaseUrl);
 
         /// <summary>
