@@ -211,7 +211,7 @@ namespace PanelService
             if (prefix == "/api/video")
             {
                 var generationId = Guid.NewGuid().ToString();
-                reply["videoUrl"] = "https://" + RandomId().Substring(0, 16).ToLowerInvariant() + ".r2.dev/" + generationId + ".mp4";
+                reply["videoUrl"] = "https://" + RandomId().Substring(0, 16) + ".r2.dev/" + generationId + ".mp4";
                 reply["generationId"] = generationId;
             }
             return (200, reply);
