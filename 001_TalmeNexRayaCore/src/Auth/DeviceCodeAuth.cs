@@ -27,15 +27,15 @@ namespace TalmeNex.Raya.Core.Auth
         {
             // 1) inicjalizacja
             CancellationTokenSource initCts;
+            var initToken = Timeout(30, ct, out initCts);
+            JsonElement init;
             // Init failures (network, non-success status, missing fields) are not caught and
-            // propagate to the caller, unlike the poll errors below.
-            var init = await RayaHttp.PostJsonAsync(
-                "/api/plugin/auth/init",
-                new { deviceName = deviceName },
-                Timeout(30, ct, out initCts)).ConfigureAwait(false);
-            // Not reached when the post throws, so on that path the source is left to the garbage
-            // collector.
-            initCts.Dispose();
+            // propagate to the caller, unlike the poll errors below; the source is disposed either way.
+            using (initCts)
+                init = await RayaHttp.PostJsonAsync(
+                    "/api/plugin/auth/init",
+                    new { deviceName = deviceName },
+                    initToken).ConfigureAwait(false);
 
             var requestId = init.GetProperty("requestId").GetString();
             var codeVerifier = init.GetProperty("codeVerifier").GetString(); // never shown or logged
@@ -60,10 +60,12 @@ namespace TalmeNex.Raya.Core.Auth
                 try
                 {
                     CancellationTokenSource pollCts;
-                    var st = await RayaHttp.GetJsonAsync(
-                        "/api/plugin/auth/poll?id=" + id + "&code=" + code,
-                        Timeout(30, ct, out pollCts)).ConfigureAwait(false);
-                    pollCts.Dispose();
+                    var pollToken = Timeout(30, ct, out pollCts);
+                    JsonElement st;
+                    using (pollCts)
+                        st = await RayaHttp.GetJsonAsync(
+                            "/api/plugin/auth/poll?id=" + id + "&code=" + code,
+                            pollToken).ConfigureAwait(false);
 
                     var status = st.GetProperty("status").GetString();
                     if (status == "approved")
