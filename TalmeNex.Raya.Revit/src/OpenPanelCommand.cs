@@ -85,7 +85,7 @@ public class OpenPanelCommand : IExternalCommand
         _window.Closed += (_, _) => _window = null;
         // Owning the window by Revit's main handle keeps it above Revit and minimized with it; the
         // helper is needed only for this assignment.
-        var helper = new System.Windows.Interop.WindowInteropHelper(_window) { Owner = owner };
+        new System.Windows.Interop.WindowInteropHelper(_window).Owner = owner;
         _window.Show();
     }
 

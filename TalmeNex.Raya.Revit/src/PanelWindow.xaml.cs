@@ -42,7 +42,7 @@ public partial class PanelWindow : Window
 
         // Saved choice wins; otherwise the Revit UI language from startup.
         _lang = LanguageStore.Load() ?? RayaApp.HostLanguage;
-        _bridge = new RayaBridge(WebView.CoreWebView2, _lang, "1.0.4")
+        _bridge = new RayaBridge(WebView.CoreWebView2, _lang, RayaVersion.Value)
         {
             OnLogoutRequested = () => Dispatcher.Invoke(Close), // sidebar LogOut closes the app
             OnPanelReady = () => Dispatcher.Invoke(OnPanelReadyReceived),
@@ -71,7 +71,7 @@ public partial class PanelWindow : Window
         // is never tried.
         if (await RayaHttp.ReachableAsync(3))
         {
-            WebView.CoreWebView2.Navigate(RayaConfig.PanelUrl("1.0.4"));
+            WebView.CoreWebView2.Navigate(RayaConfig.PanelUrl(RayaVersion.Value));
             StartHeartbeat();
         }
         else

@@ -24,7 +24,7 @@ public class RayaApp : IExternalApplication
     {
         // Registered first so later code in startup can load dependencies from the add-in folder.
         AppDomain.CurrentDomain.AssemblyResolve += ResolveFromAddinFolder;
-        RayaHttp.SetUserAgent("Raya-Revit/1.0.4");
+        RayaHttp.SetUserAgent("Raya-Revit/" + RayaVersion.Value);
         // Init is called once here; the comment says it registers Idling at startup.
         RevitCapture.Init(); // registers UIApplication.Idling once, here
         // Captured once; a later change of Revit's UI language is not picked up in this session.
@@ -46,7 +46,6 @@ public class RayaApp : IExternalApplication
         };
         // Stacked items need the data objects; the pulldown caption starts at the stored or host
         // language.
-        PushButtonData raya = button;
 
         // Language is a pulldown of five buttons, stacked under the Raya
         // button; each executes a command that saves the choice.
@@ -55,7 +54,7 @@ public class RayaApp : IExternalApplication
             ToolTip = "Raya panel language",
         };
         // Both items are created in one stacked slot, the language pulldown being second.
-        var stacked = panel.AddStackedItems(raya, langDrop);
+        var stacked = panel.AddStackedItems(button, langDrop);
 
         // Items and Attach happen only if the second stacked item really is a pulldown; otherwise
         // the ribbon has no language menu and Apply skips the caption.
@@ -92,7 +91,7 @@ public class RayaApp : IExternalApplication
         if (_updateStarted || uiapp == null) return;
         _updateStarted = true;
         _updateUiApp = uiapp;
-        _updateCheck = RayaUpdate.CheckAsync("revit", "1.0.4");
+        _updateCheck = RayaUpdate.CheckAsync("revit", RayaVersion.Value);
         // Not awaited; Idling polls the task instead of blocking the click.
         uiapp.Idling += OnIdlingCheckUpdate;
     }
@@ -119,11 +118,11 @@ public class RayaApp : IExternalApplication
         // Unknown or English codes fall to the default English texts.
         switch (lang)
         {
-            case "pl": message = $"Dostępna nowa wersja wtyczki Raya: {info.Version}"; released = "Masz wersję 1.0.4."; download = "Pobierz nową wersję"; later = "Przypomnij później"; skip = "Pomiń tę wersję"; break;
-            case "es": message = $"Hay una nueva versión del complemento Raya: {info.Version}"; released = "Tienes la versión 1.0.4."; download = "Descargar la nueva versión"; later = "Recordar más tarde"; skip = "Omitir esta versión"; break;
-            case "it": message = $"È disponibile una nuova versione del plugin Raya: {info.Version}"; released = "Hai la versione 1.0.4."; download = "Scarica la nuova versione"; later = "Ricordamelo più tardi"; skip = "Salta questa versione"; break;
-            case "de": message = $"Eine neue Version des Raya-Plugins ist verfügbar: {info.Version}"; released = "Du hast Version 1.0.4."; download = "Neue Version herunterladen"; later = "Später erinnern"; skip = "Diese Version überspringen"; break;
-            default: message = $"A new version of the Raya plugin is available: {info.Version}"; released = "You have version 1.0.4."; download = "Download the new version"; later = "Remind me later"; skip = "Skip this version"; break;
+            case "pl": message = $"Dostępna nowa wersja wtyczki Raya: {info.Version}"; released = $"Masz wersję {RayaVersion.Value}."; download = "Pobierz nową wersję"; later = "Przypomnij później"; skip = "Pomiń tę wersję"; break;
+            case "es": message = $"Hay una nueva versión del complemento Raya: {info.Version}"; released = $"Tienes la versión {RayaVersion.Value}."; download = "Descargar la nueva versión"; later = "Recordar más tarde"; skip = "Omitir esta versión"; break;
+            case "it": message = $"È disponibile una nuova versione del plugin Raya: {info.Version}"; released = $"Hai la versione {RayaVersion.Value}."; download = "Scarica la nuova versione"; later = "Ricordamelo più tardi"; skip = "Salta questa versione"; break;
+            case "de": message = $"Eine neue Version des Raya-Plugins ist verfügbar: {info.Version}"; released = $"Du hast Version {RayaVersion.Value}."; download = "Neue Version herunterladen"; later = "Später erinnern"; skip = "Diese Version überspringen"; break;
+            default: message = $"A new version of the Raya plugin is available: {info.Version}"; released = $"You have version {RayaVersion.Value}."; download = "Download the new version"; later = "Remind me later"; skip = "Skip this version"; break;
         }
         // Release notes are appended after a blank line when present.
         if (!string.IsNullOrEmpty(info.ReleaseNotes)) released += "\n\n" + info.ReleaseNotes;
